@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -115,6 +116,35 @@ namespace SocketMessenger.Tests
                 taken.Stop();
             }
             Assert.Equal("<msg>message #1</msg><msg>message #2</msg><msg>quit</msg>", received.ToString());
+        }
+
+        [Theory]
+        [InlineData("001", "sender shut down")]
+        [InlineData("002", "server shut down unexpectedly")]
+        public void ReportsOnceASenderThatClosesWithoutQuit(string program, string report)
+        {
+            int port = FreePort();
+            string output = Run(program, port + " 127.0.0.1 " + port + " 10", () =>
+            {
+                TcpClient peer = null;
+                for (int tries = 0; peer == null; ++tries)
+                {
+                    try
+                    {
+                        peer = new TcpClient("127.0.0.1", port);
+                    }
+                    catch (SocketException)
+                    {
+                        Assert.True(tries < 100, program + " did not listen");
+                        Thread.Sleep(50);
+                    }
+                }
+                using (peer)
+                    peer.GetStream().Write(Encoding.ASCII.GetBytes("<msg>hi</msg>"));
+            });
+            Assert.Contains("<msg>hi</msg>", output);
+            Assert.Equal(1, output.Split(report).Length - 1);
+            Assert.True(output.IndexOf("<msg>hi</msg>") < output.IndexOf(report));
         }
     }
 }

@@ -51,9 +51,9 @@ namespace SocketMessenger
       string rcvMsg = "";
       try
       {
-        // Only an exact quit message ends the loop; after "sender shut down" GetMessage still
-        // tries to read.
-        while(rcvMsg != "<msg>quit</msg>")
+        // An exact quit message ends the loop, and so does "sender shut down", which GetMessage
+        // returns once the peer has closed.
+        while(rcvMsg != "<msg>quit</msg>" && rcvMsg != "sender shut down")
         {
           rcvMsg = GetMessage();
           Console.Write("\n  {0}", rcvMsg.ToString());
