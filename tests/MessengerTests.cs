@@ -146,5 +146,17 @@ namespace SocketMessenger.Tests
             Assert.Equal(1, output.Split(report).Length - 1);
             Assert.True(output.IndexOf("<msg>hi</msg>") < output.IndexOf(report));
         }
+
+        [Theory]
+        [InlineData("001")]
+        [InlineData("002")]
+        public void EndsAfterConnectingIsAborted(string program)
+        {
+            int port = FreePort(), destination;
+            while ((destination = FreePort()) == port) ;
+            string output = Run(program, port + " 127.0.0.1 " + destination + " 2");
+            Assert.Contains("9 failures to connect", output);
+            Assert.Contains("connection attempt aborted after 10 retries", output);
+        }
     }
 }

@@ -190,6 +190,7 @@ namespace SocketMessenger
         Console.WriteLine();
 
         Thread rcvThrd = new Thread(new ThreadStart(m.listenProc));
+        rcvThrd.IsBackground = true;
   
         try
         {

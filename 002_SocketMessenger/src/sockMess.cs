@@ -309,6 +309,7 @@ namespace SocketMessenger
 
                     Thread listen = new Thread(
                         new ThreadStart(messenger.listenProc));
+                    listen.IsBackground = true;
                     try
                     {
                         // A port already in use is reported inside listenProc, because Start only
