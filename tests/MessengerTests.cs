@@ -17,14 +17,21 @@ namespace SocketMessenger.Tests
     {
         const int TimeoutMs = 15000;
 
+        //----< listens on a loopback port that the system picks >-------
+
+        static TcpListener ListenOnFreePort(out int port)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            return listener;
+        }
+
         //----< returns a loopback port that nothing listens on >--------
 
         static int FreePort()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            ListenOnFreePort(out int port).Stop();
             return port;
         }
 
@@ -90,9 +97,7 @@ namespace SocketMessenger.Tests
         [InlineData("002")]
         public void SendsEvenWhenItsListeningPortIsTaken(string program)
         {
-            TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
-            taken.Start();
-            int port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            TcpListener taken = ListenOnFreePort(out int port);
             StringBuilder received = new StringBuilder();
             try
             {
