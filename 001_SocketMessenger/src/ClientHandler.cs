@@ -63,6 +63,7 @@ namespace SocketMessenger
       {
         Console.Write("\n\n  server shut down unexpectedly\n\n");
       }
+      recvSocket.Close();
     }
   };
 }

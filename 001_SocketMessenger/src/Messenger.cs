@@ -40,6 +40,7 @@ namespace SocketMessenger
       }
       catch(Exception e)
       {
+        client.Close();
         return false;
       }
       return true;
@@ -121,9 +122,9 @@ namespace SocketMessenger
     public int clientProc()
     {
       int failedConnects = 0;
-      // Non-short-circuit & means connect is tried and the counter bumped on every pass; with 10
+      // Connect is tried on every pass and && bumps the counter only when it fails; with 10
       // retries, success on the 3rd try leaves failedConnects at 2.
-      while(!connect(destIPaddr, destPort) & ++failedConnects < MaxConnectRetries)
+      while(!connect(destIPaddr, destPort) && ++failedConnects < MaxConnectRetries)
       {
         Console.Write("\n  {0} failures to connect", failedConnects);
         Thread.Sleep(100);
@@ -151,6 +152,7 @@ namespace SocketMessenger
           Console.Write("\n\n  server shut down unexpectedly");
           close();
         }
+        client.Close();
       }
       else
       {

@@ -87,6 +87,7 @@ namespace SocketMessenger
             {
                 Console.Write("\n\n  server shut down unexpectedly\n\n");
             }
+            recvSocket.Close();
         }
     }
 
@@ -130,6 +131,7 @@ namespace SocketMessenger
             }
             catch (Exception)
             {
+                client.Close();
                 return false;
             }
             return true;
@@ -232,10 +234,10 @@ namespace SocketMessenger
         public int clientProc()
         {
             int count = 0;
-            // The single & evaluates both sides, so count is incremented on every attempt,
-            // including a successful one. A first-try success leaves count at 1. With 10 retries
-            // and every attempt failing, count ends at 10.
-            while (!connect(destIPaddr, destPort) & (++count < MaxConnectRetries))
+            // The && increments count only after a failed attempt, so count is the number of
+            // failures. A first-try success leaves count at 0. With 10 retries and every attempt
+            // failing, count ends at 10.
+            while (!connect(destIPaddr, destPort) && (++count < MaxConnectRetries))
             {
                 Console.Write("\n  {0} failures to connect", count);
                 Thread.Sleep(100);
@@ -268,6 +270,7 @@ namespace SocketMessenger
                     Console.Write("\n\n  server shut down unexpectedly");
                     close();
                 }
+                client.Close();
             }
             else
             {
