@@ -298,8 +298,8 @@ namespace SocketMessenger
             {
                 try
                 {
-                    int listenPo = Convert.ToInt32(args[0]);
-                    Messenger messenger = new Messenger(listenPo);
+                    int listeningPort = Convert.ToInt32(args[0]);
+                    Messenger messenger = new Messenger(listeningPort);
                     messenger.destIPaddr = args[1];
                     messenger.destPort = Convert.ToInt32(args[2]);
                     messenger.numMsgs = Convert.ToInt32(args[3]); ;
@@ -321,7 +321,7 @@ namespace SocketMessenger
                     }
                     catch (Exception)
                     {
-                        String msg = "another listener is using port " + listenPo.ToString();
+                        String msg = "another listener is using port " + listeningPort.ToString();
                         Console.Write("\n\n  {0}\n\n", msg);
                     }
                     // Set before clientProc, because its retry loop reads this limit.
