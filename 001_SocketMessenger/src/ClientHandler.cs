@@ -56,7 +56,7 @@ namespace SocketMessenger
         while(rcvMsg != "<msg>quit</msg>" && rcvMsg != "sender shut down")
         {
           rcvMsg = GetMessage();
-          Console.Write("\n  {0}", rcvMsg.ToString());
+          Console.Write("\n  {0}", rcvMsg);
         }
       }
       catch(Exception exc)

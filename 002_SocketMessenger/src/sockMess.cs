@@ -80,7 +80,7 @@ namespace SocketMessenger
                 while (msg != "<msg>quit</msg>")
                 {
                     msg = this.GetMessage();
-                    Console.Write("\n  {0}", msg.ToString());
+                    Console.Write("\n  {0}", msg);
                 }
             }
             catch (Exception)
