@@ -179,10 +179,8 @@ namespace SocketMessenger
         int listeningPort = Convert.ToInt32(args[0]);
         Messenger m = new Messenger(listeningPort);
 
-        // Main sits inside Messenger, so it sets the private fields directly rather than through
-        // the properties.
-        m.destinIPaddr = args[1];
-        m.destinPort = Convert.ToInt32(args[2]);
+        m.destIPaddr = args[1];
+        m.destPort = Convert.ToInt32(args[2]);
         m.numMsgs = Convert.ToInt32(args[3]);
   
         Console.Write("\n  listening port:      {0}", m.listenPort);
